@@ -16,7 +16,7 @@ internal sealed class DesktopUpdates
 {
     private const int ManifestLimit=16384;
     private const long InstallerLimit=256L*1024L*1024L;
-    private const string Feed="https://downloads.example/updates/";
+    private static readonly string Feed=Environment.GetEnvironmentVariable("DESKTOP_UPDATE_FEED")??"https://downloads.example/updates/";
 
     private readonly ContextMenuStrip help=new ContextMenuStrip();
     private readonly Form window;
