@@ -95,10 +95,15 @@ internal static class Ui
         return parent.Controls.OfType<Button>().FirstOrDefault(button=>button.Text==text)??parent.Controls.Cast<Control>().Select(child=>Find(child,text)).FirstOrDefault(button=>button!=null);
     }
 
-    public static async Task Menu(DesktopUpdates updates,Button button,params string[] path)
+    public static ToolStripItemCollection Items(DesktopUpdates updates,Button button)
     {
         button.PerformClick();
-        ToolStripItemCollection items=((ContextMenuStrip)typeof(DesktopUpdates).GetField("help",BindingFlags.NonPublic|BindingFlags.Instance).GetValue(updates)).Items;
+        return ((ContextMenuStrip)typeof(DesktopUpdates).GetField("help",BindingFlags.NonPublic|BindingFlags.Instance).GetValue(updates)).Items;
+    }
+
+    public static async Task Menu(DesktopUpdates updates,Button button,params string[] path)
+    {
+        ToolStripItemCollection items=Items(updates,button);
         ToolStripItem item=null;
         foreach(string text in path)
         {
