@@ -14,9 +14,7 @@ public class HelpTests
             Form dialog=await Ui.Dialog();
             guide=Ui.Text(dialog);
             await Ui.Click(dialog,"Full guide");
-            Form message=await Ui.Dialog();
-            link=Ui.Text(message);
-            await Ui.Click(message,"OK");
+            link=await Ui.Answer("OK");
             await Ui.Click(dialog,"Close");
         });
         Assert.StartsWith("Quick Start",guide);
@@ -31,9 +29,7 @@ public class HelpTests
         Ui.Window(()=>false,null,async(window,button,updates)=>
         {
             await Ui.Menu(updates,button,"About");
-            Form dialog=await Ui.Dialog();
-            about=Ui.Text(dialog);
-            await Ui.Click(dialog,"Close");
+            about=await Ui.Answer("Close");
         });
         Assert.Contains("TakeSynch 1.0\n\nActivation required",about);
         Assert.Contains("Release notes",about);

@@ -76,6 +76,14 @@ internal static class Ui
         return dialog;
     }
 
+    public static async Task<string> Answer(string choice)
+    {
+        Form dialog=await Dialog();
+        string text=Text(dialog);
+        await Click(dialog,choice);
+        return text;
+    }
+
     public static string Text(Control control)
     {
         string message=control.GetType().GetField("msgbox_text",BindingFlags.NonPublic|BindingFlags.Instance)?.GetValue(control) as string;
@@ -90,7 +98,7 @@ internal static class Ui
         await Task.Delay(100);
     }
 
-    public static Button Find(Control parent,string text)
+    private static Button Find(Control parent,string text)
     {
         return parent.Controls.OfType<Button>().FirstOrDefault(button=>button.Text==text)??parent.Controls.Cast<Control>().Select(child=>Find(child,text)).FirstOrDefault(button=>button!=null);
     }

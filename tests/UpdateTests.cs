@@ -42,14 +42,10 @@ public class UpdateTests
         Ui.Window(()=>false,null,async(window,button,updates)=>
         {
             await Ui.Menu(updates,button,"Updates","Check for updates");
-            Form message=await Ui.Dialog();
-            latest=Ui.Text(message);
-            await Ui.Click(message,"OK");
+            latest=await Ui.Answer("OK");
             server.Dispose();
             await Ui.Menu(updates,button,"Updates","Check for updates");
-            message=await Ui.Dialog();
-            down=Ui.Text(message);
-            await Ui.Click(message,"OK");
+            down=await Ui.Answer("OK");
         });
         Assert.Contains("You have the latest version.",latest);
         Assert.Contains("Could not check for an update.",down);
@@ -90,9 +86,7 @@ public class UpdateTests
             Ui.Window(()=>true,null,async(window,button,updates)=>
             {
                 await Ui.Menu(updates,button,"Updates","Download and install 1.1");
-                Form dialog=await Ui.Dialog();
-                message=Ui.Text(dialog);
-                await Ui.Click(dialog,"OK");
+                message=await Ui.Answer("OK");
             });
         Assert.Contains("Finish the current task before updating.",message);
         Assert.Equal(before,DownloadFolders());
