@@ -60,8 +60,7 @@ internal sealed class DesktopUpdates
         }
         help.Items.Add(L("Quick Start","Trumpa instrukcija"),null,(sender,args)=>ShowQuickStart());
         ToolStripMenuItem updates=new ToolStripMenuItem(L("Updates","Naujinimai"));
-        ToolStripItem automatic=updates.DropDownItems.Add(L("Checked automatically at startup","Tikrinama paleidžiant programą"));
-        automatic.Enabled=false;
+        updates.DropDownItems.Add(L("Checked automatically at startup","Tikrinama paleidžiant programą")).Enabled=false;
         updates.DropDownItems.Add(L("Check for updates","Tikrinti naujinimus"),null,async(sender,args)=>await Check(true)).Enabled=!active;
         if(available!=null)updates.DropDownItems.Add(L("Download and install ","Atsisiųsti ir įdiegti ")+DisplayVersion(available.ParsedVersion),null,async(sender,args)=>await Install()).Enabled=!active;
         updates.DropDownItems.Add(L("What’s new","Kas naujo"),null,(sender,args)=>OpenLink(Page("#release-notes")));
