@@ -307,7 +307,7 @@ internal sealed class DesktopUpdates
 
     private static HttpWebResponse Request(string address)
     {
-        System.Net.ServicePointManager.SecurityProtocol|=System.Net.SecurityProtocolType.Tls12;
+        ServicePointManager.SecurityProtocol|=SecurityProtocolType.Tls12;
         HttpWebRequest request=(HttpWebRequest)WebRequest.Create(address);
         request.AllowAutoRedirect=false;
         request.Timeout=8000;
